@@ -183,7 +183,8 @@ public static class Host
                 if (other == own || VesselOf(other) == vessel) { continue; }
                 var pair = Tuple.Create(own, other);
                 if (!Overlap(own.bounds, other.bounds)) { touching.Remove(pair); continue; }
-                if (!touching.Add(pair)) { continue; }
+                // Two craft touch once, whichever of them is met first.
+                if (touching.Contains(Tuple.Create(other, own)) || !touching.Add(pair)) { continue; }
                 Touch(vessel, own, other);
             }
         }
