@@ -104,7 +104,9 @@ namespace SlowMoImpacts
         {
             // Kept for the "Then" rows, of which Text shows at most MaxLaterTriggers.
             later.Add(trigger);
-            // Each further trigger counts as one more session and restarts the session clock.
+            // Each further trigger counts as one more session; the open one's time goes into the
+            // totals before the session clock restarts, and the last end reason stays.
+            SessionEnded(lastEnd);
             SessionStarted();
         }
 

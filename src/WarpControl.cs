@@ -268,15 +268,15 @@ namespace SlowMoImpacts
         {
             TimeWarp fetch = TimeWarp.fetch;
             // Leaving LOW, the slot or the array mid-ease abandons the ease. The slot goes back to
-            // Rate3 rather than staying at a partial rate, and returning false lets CheckEnd run
-            // its own end checks.
+            // the rate it had when the ease started rather than staying at a partial rate, and
+            // returning false lets CheckEnd run its own end checks.
             if (fetch == null || fetch != sessionFetch || fetch.physicsWarpRates != ownRates
                 || fetch.Mode != TimeWarp.Modes.LOW || fetch.current_rate_index != easeIndex)
             {
                 easing = false;
                 if (ownRates != null && easeIndex < ownRates.Length)
                 {
-                    ownRates[easeIndex] = Settings.Rate3;
+                    ownRates[easeIndex] = easeFrom;
                 }
                 Log.Info("session: ease stopped");
                 return false;

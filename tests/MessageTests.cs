@@ -44,21 +44,27 @@ namespace SlowMoImpacts.Tests
             first.Category = "water";
             first.What = "sea";
             first.Tti = 1.5f;
+            var start = UnityEngine.Time.time;
             var report = new ImpactReport();
             report.Begin(null, first);
             for (var i = 0; i < 5; i++)
             {
+                Host.Run(1f);
                 var lost = ImpactEvent.None;
                 lost.Source = "partloss";
                 lost.What = "tank";
                 report.Add(lost);
             }
+            Host.Run(1f);
+            report.SessionEnded("auto");
 
             var text = report.Text();
             Assert.Contains("<b>Predicted water hit</b></color> in 1.5 s (sea)", text);
             Assert.Equal(5, text.Split("<b>Then:</b>").Length);
             Assert.Contains("<b>Then:</b> 2 more", text);
-            Assert.Contains("<b>Slow motion:</b> 6 times,", text);
+            // Every session's game time is in the total, not the last one's alone.
+            var game = (UnityEngine.Time.time - start).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture);
+            Assert.Contains("<b>Slow motion:</b> 6 times, " + game + " game s", text);
         }
     }
 }
