@@ -139,14 +139,14 @@ namespace SlowMoImpacts
                 Vector3 d = velocity / speed;
 
                 float excess;
-                // sens is the sphere radius. excess is how far the craft reaches ahead of the
+                // The sphere's radius along d; excess is how far the craft reaches ahead of the
                 // sphere; it is added to the cast length and later taken off each hit distance.
-                float sens = SweepGeometry(vessel, d, out excess);
-                sweptRadius = sens;
+                float sphereRadius = SweepGeometry(vessel, d, out excess);
+                sweptRadius = sphereRadius;
 
                 float maxDistance = speed * lookAhead + excess;
                 int count = Physics.SphereCastNonAlloc(
-                    com, sens, d, hits, maxDistance, SweepMask,
+                    com, sphereRadius, d, hits, maxDistance, SweepMask,
                     QueryTriggerInteraction.Ignore);
 
                 for (int i = 0; i < count; i++)
@@ -182,7 +182,7 @@ namespace SlowMoImpacts
                     if (!rearmWait && best.Hit && tSweep >= best.Tti) continue;
 
                     Vector3 faceNormal;
-                    string faceKind = FaceNormal(hit, com, d, sens, out faceNormal);
+                    string faceKind = FaceNormal(hit, com, d, sphereRadius, out faceNormal);
 
                     // 0° is a level floor, 90° a vertical wall.
                     float slope = Vector3.Angle(faceNormal, up);
@@ -205,7 +205,7 @@ namespace SlowMoImpacts
                                         normalSpeed, normalSpeed, threshold,
                                         thisTolerance, "own", thisPart,
                                         slope, faceKind,
-                                        obj.name, layer, sens, category);
+                                        obj.name, layer, sphereRadius, category);
                     }
                 }
             }
@@ -254,12 +254,12 @@ namespace SlowMoImpacts
                         float tRadar = Mathf.Max(0f, (float)radar - worstReach) / descent;
                         // True over an ocean body where the terrain height at the vessel's
                         // latitude and longitude is below zero; the estimate is then skipped.
-                        bool gappyAirplaneReady = body.ocean
+                        bool seaBelow = body.ocean
                             && body.TerrainAltitude(
                                 vessel.latitude,
                                 vessel.longitude,
                                 true) < 0.0;
-                        if (tRadar <= lookAhead && !gappyAirplaneReady
+                        if (tRadar <= lookAhead && !seaBelow
                             && !GroundBelow(com, ToV3(body.position), (float)radar))
                         {
                             string ownPart;
@@ -311,24 +311,25 @@ namespace SlowMoImpacts
                         if (gap <= closing * lookAhead) AddNear(other, gap, ref nearCount);
                     }
 
-                    // falls is the other vessel's velocity relative to ours, so its position
-                    // relative to us at time t is toOther + falls * t.
-                    Vector3 falls = -relative;
-                    float fall2 = falls.sqrMagnitude;
+                    // theirVelocity is the other vessel's velocity relative to ours, so its
+                    // position relative to us at time t is toOther + theirVelocity * t.
+                    Vector3 theirVelocity = -relative;
+                    float theirSpeed2 = theirVelocity.sqrMagnitude;
                     // Relative speed is checked against the gated floor in squared form.
-                    if (fall2 < floor * floor * gate * gate) continue;
+                    if (theirSpeed2 < floor * floor * gate * gate) continue;
 
-                    // Time of closest approach. Example: toOther (100, 0, 0) and falls (-20, 0, 0)
-                    // give 2000 / 400 = 5 s; a negative time means the vessels are separating.
-                    float upTime = -Vector3.Dot(toOther, falls) / fall2;
-                    if (upTime <= 0f || upTime > lookAhead) continue;
+                    // Time of closest approach. Example: toOther (100, 0, 0) and theirVelocity
+                    // (-20, 0, 0) give 2000 / 400 = 5 s; a negative time means the vessels are
+                    // separating.
+                    float closestTime = -Vector3.Dot(toOther, theirVelocity) / theirSpeed2;
+                    if (closestTime <= 0f || closestTime > lookAhead) continue;
                     float separation = ourRadius + SweepRadius(other);
                     // The miss distance at closest approach must be within the two sphere radii.
-                    if ((toOther + falls * upTime).magnitude > separation) continue;
+                    if ((toOther + theirVelocity * closestTime).magnitude > separation) continue;
 
                     // Closing speed along the present line between the two CoMs, not the full
                     // relative speed.
-                    float clearance = -Vector3.Dot(falls, toOther.normalized);
+                    float lineSpeed = -Vector3.Dot(theirVelocity, toOther.normalized);
                     float thisTolerance = OwnTolerance(vessel, toOther.normalized, own, out string thisPart);
                     CraftInfo theirs = Thresholds.Info(other);
                     // Each side's break speed is taken against the other side's heaviest body.
@@ -337,16 +338,16 @@ namespace SlowMoImpacts
                     // The side that gives way at the lower speed decides.
                     float breakSpeed = Mathf.Min(thisBreak, theirBreak);
                     float threshold = Thresholds.Trigger(breakSpeed);
-                    Near(clearance, threshold);
-                    if (clearance < threshold) continue;
+                    Near(lineSpeed, threshold);
+                    if (lineSpeed < threshold) continue;
 
                     // Contact comes before closest approach by the time needed to cover the
                     // separation. Example: closest approach at 5 s, separation 10 m and relative
                     // speed 20 m/s give 4.5 s.
-                    float time = Mathf.Max(0f, upTime - separation / Mathf.Sqrt(fall2));
+                    float time = Mathf.Max(0f, closestTime - separation / Mathf.Sqrt(theirSpeed2));
                     if (best.Hit && time >= best.Tti) continue;
 
-                    best = Make("vessel", time, clearance, clearance, threshold,
+                    best = Make("vessel", time, lineSpeed, lineSpeed, threshold,
                                 breakSpeed, thisBreak <= theirBreak ? "own" : "other",
                                 thisPart, -1f, "none",
                                 other.vesselName, -1, -1f,
@@ -380,14 +381,14 @@ namespace SlowMoImpacts
             Vector3 d = relative / closing;
 
             float excess;
-            float sens = SweepGeometry(vessel, d, out excess);
+            float sphereRadius = SweepGeometry(vessel, d, out excess);
             float maxDistance = closing * lookAhead + excess;
             // Below the ungated floor only the deployable check runs; this test does not use the
             // re-arm gate.
             bool dormant = closing < floor;
 
             int count = Physics.SphereCastNonAlloc(
-                origin, sens, d, hits, maxDistance, SweepMask,
+                origin, sphereRadius, d, hits, maxDistance, SweepMask,
                 QueryTriggerInteraction.Ignore);
 
             for (int i = 0; i < count; i++)
@@ -410,7 +411,7 @@ namespace SlowMoImpacts
                 if (!rearmWait && best.Hit && tSweep >= best.Tti) continue;
 
                 Vector3 faceNormal;
-                string faceKind = FaceNormal(hit, origin, d, sens, out faceNormal);
+                string faceKind = FaceNormal(hit, origin, d, sphereRadius, out faceNormal);
                 string ownPart;
                 float thisTolerance = OwnTolerance(vessel, -faceNormal, own, out ownPart);
                 Rigidbody hitBody = hit.collider.attachedRigidbody;
@@ -439,7 +440,7 @@ namespace SlowMoImpacts
                                     normalSpeed, normalSpeed, threshold,
                                     breakSpeed, side, ownPart,
                                     -1f, faceKind, PartName(p),
-                                    obj.layer, sens, category);
+                                    obj.layer, sphereRadius, category);
                         continue;
                     }
                 }
@@ -460,7 +461,7 @@ namespace SlowMoImpacts
                         best = Make("deployable", tSweep, closing, normalSpeed,
                                     partThreshold, partBreak, "other",
                                     ownPart, -1f, faceKind, PartName(p),
-                                    obj.layer, sens, category);
+                                    obj.layer, sphereRadius, category);
                 }
             }
         }

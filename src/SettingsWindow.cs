@@ -509,11 +509,11 @@ namespace SlowMoImpacts
 
         private void ApplySteps()
         {
-            float a, b, c, like, after;
+            float rate1, rate2, rate3, lookAhead, after;
             // All five fields must parse before any range check; one bad field rejects the whole
             // Apply.
-            if (!ParseStep(step1Text, out a) || !ParseStep(step2Text, out b) || !ParseStep(step3Text, out c)
-                || !ParseStep(lookText, out like) || !ParseStep(afterText, out after))
+            if (!ParseStep(step1Text, out rate1) || !ParseStep(step2Text, out rate2) || !ParseStep(step3Text, out rate3)
+                || !ParseStep(lookText, out lookAhead) || !ParseStep(afterText, out after))
             {
                 stepNote = "Not saved: every field must be a number such as 0.25.";
                 stepNoteColor = NotSavedColor;
@@ -523,7 +523,7 @@ namespace SlowMoImpacts
 
             string problem;
             // The three rates are checked by ValidSteps, and its problem text goes into the note.
-            if (!Settings.ValidSteps(a, b, c, out problem))
+            if (!Settings.ValidSteps(rate1, rate2, rate3, out problem))
             {
                 stepNote = "Not saved: " + problem + ".";
                 stepNoteColor = NotSavedColor;
@@ -531,7 +531,7 @@ namespace SlowMoImpacts
                 return;
             }
             // Both bounds are inclusive: 0.2 and 10 pass, 0.1 is refused.
-            if (like < 0.2f || like > 10f)
+            if (lookAhead < 0.2f || lookAhead > 10f)
             {
                 problem = "look-ahead must be " + Settings.FormatRate(0.2f) + " to "
                     + Settings.FormatRate(10f) + " s";
@@ -552,17 +552,17 @@ namespace SlowMoImpacts
 
             // Settings change only after every check has passed, so a refused Apply leaves all
             // five values as they were.
-            Settings.Rate1 = a;
-            Settings.Rate2 = b;
-            Settings.Rate3 = c;
-            Settings.LookAheadSeconds = like;
+            Settings.Rate1 = rate1;
+            Settings.Rate2 = rate2;
+            Settings.Rate3 = rate3;
+            Settings.LookAheadSeconds = lookAhead;
             Settings.AutoEndSeconds = after;
 
             // Re-format so the fields show exactly what was saved.
-            step1Text = Settings.FormatRate(a);
-            step2Text = Settings.FormatRate(b);
-            step3Text = Settings.FormatRate(c);
-            lookText = Settings.FormatRate(like);
+            step1Text = Settings.FormatRate(rate1);
+            step2Text = Settings.FormatRate(rate2);
+            step3Text = Settings.FormatRate(rate3);
+            lookText = Settings.FormatRate(lookAhead);
             afterText = Settings.FormatRate(after);
             stepNote = "Saved. Used from the next slow-motion start.";
             stepNoteColor = SavedColor;

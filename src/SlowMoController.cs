@@ -416,12 +416,12 @@ namespace SlowMoImpacts
                 // Splash: the descent speed of the frame before touching water.
                 if (splashDown && Settings.WatchWater)
                 {
-                    // Facing direction is straight down towards the body's centre.
-                    Vector3 dn = vessel.mainBody != null ? (vessel.CoM - ImpactPredictor.ToV3(vessel.mainBody.position)).normalized : Vector3.up;
+                    // Local up points from the body's centre through the CoM.
+                    Vector3 up = vessel.mainBody != null ? (vessel.CoM - ImpactPredictor.ToV3(vessel.mainBody.position)).normalized : Vector3.up;
                     string splashPartName;
-                    // Tolerance of the part facing the body (the -dn direction), with that part's
+                    // Tolerance of the part facing the body (the -up direction), with that part's
                     // name returned for the log.
-                    float tol = ImpactPredictor.OwnTolerance(vessel, -dn, own, out splashPartName);
+                    float tol = ImpactPredictor.OwnTolerance(vessel, -up, own, out splashPartName);
                     float waterTrigger = Thresholds.Trigger(tol);
                     float splashSpeed = (float)descent;
                     // Example: a descent of 8 m/s against a water trigger of 6 m/s fires; 5 m/s
@@ -836,11 +836,11 @@ namespace SlowMoImpacts
                     + " layer=" + impact.Layer + " watch=" + impact.Category);
             }
 
-            int blocker;
-            float skippedScale;
+            int index;
+            float rate;
             // An empty result means the session started; otherwise it is the reason it was
             // skipped.
-            string skip = WarpControl.TryStart(out skippedScale, out blocker);
+            string skip = WarpControl.TryStart(out rate, out index);
             if (skip.Length > 0)
             {
                 Log.Info("session: skipped reason=" + skip);

@@ -332,15 +332,15 @@ namespace SlowMoImpacts
                     body = tol;
                     bodyWeakest = ImpactPredictor.PartName(p);
                 }
-                KerbalEVA hasEva = p.FindModuleImplementing<KerbalEVA>();
-                if (hasEva != null)
+                KerbalEVA eva = p.FindModuleImplementing<KerbalEVA>();
+                if (eva != null)
                 {
                     isEva = true;
                     // Each kerbal part overwrites these, so with several kerbals the last one in
                     // the list wins.
                     info.EvaCrashTolerance = p.crashTolerance;
-                    info.EvaSplatSpeed = hasEva.splatSpeed;
-                    info.EvaSplatEnabled = hasEva.splatEnabled;
+                    info.EvaSplatSpeed = eva.splatSpeed;
+                    info.EvaSplatEnabled = eva.splatEnabled;
                 }
                 if (tol < min)
                 {

@@ -444,12 +444,12 @@ namespace SlowMoImpacts
                         return "auto";
                     }
                 }
-                catch (Exception ez)
+                catch (Exception e)
                 {
                     // A failing ease step stops easing and falls through to the ordinary end
                     // checks.
                     easing = false;
-                    Log.Error("WarpControl.StepEase", ez);
+                    Log.Error("WarpControl.StepEase", e);
                 }
             }
             TimeWarp fetch = TimeWarp.fetch;
