@@ -65,8 +65,8 @@ namespace SlowMoImpacts
         /// Parallel arrays kept sorted by ascending gap by AddNear; Predict clears each slot after
         /// sweeping it.
         /// </summary>
-        private static readonly Vessel[] nearCraft = new Vessel[8];
-        private static readonly float[] nearGap = new float[8];
+        private static readonly Vessel[] nearCraft = new Vessel[MaxRelativeSweeps];
+        private static readonly float[] nearGap = new float[MaxRelativeSweeps];
         internal const int MaxRelativeSweeps = 8;
 
         private const float VesselRange = 2500f;

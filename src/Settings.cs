@@ -62,11 +62,11 @@ namespace SlowMoImpacts
         // trigger speed for deployables, m/s
         internal static float MinDeployableSpeed = 1f;
 
-        internal static float LookAheadSeconds = 2f;
+        internal static float LookAheadSeconds = DefaultLookAhead;
 
         // end the slow motion by itself after this many game seconds without danger
         internal static bool AutoEnd = true;
-        internal static float AutoEndSeconds = 1f;
+        internal static float AutoEndSeconds = DefaultAutoEndSeconds;
 
         /// <summary>
         /// Load accepts these delays from 0 up to MaxAutoEndSeconds.
@@ -190,9 +190,9 @@ namespace SlowMoImpacts
                         // outside 0.5 to 100, so it is logged and 5 is used.
                         MinNormalSpeed = ParseFloat(node, "minNormalSpeed", 5f, 0.5f, 100f);
                         MinDeployableSpeed = ParseFloat(node, "minDeployableSpeed", 1f, 0.2f, 100f);
-                        LookAheadSeconds = ParseFloat(node, "lookAheadSeconds", 2f, MinLookAhead, MaxLookAhead);
+                        LookAheadSeconds = ParseFloat(node, "lookAheadSeconds", DefaultLookAhead, MinLookAhead, MaxLookAhead);
                         AutoEnd = ParseBool(node, "autoEnd", true);
-                        AutoEndSeconds = ParseFloat(node, "autoEndSeconds", 1f, MinAutoEndSeconds, MaxAutoEndSeconds);
+                        AutoEndSeconds = ParseFloat(node, "autoEndSeconds", DefaultAutoEndSeconds, MinAutoEndSeconds, MaxAutoEndSeconds);
                         ArmDelaySeconds = ParseFloat(node, "armDelaySeconds", 3f, 0f, MaxAutoEndSeconds);
                         RearmContactSeconds = ParseFloat(node, "rearmContactSeconds", 3f, 0f, MaxAutoEndSeconds);
                         RearmPredictSeconds = ParseFloat(node, "rearmPredictSeconds", 1f, 0f, MaxAutoEndSeconds);

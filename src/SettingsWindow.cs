@@ -385,7 +385,7 @@ namespace SlowMoImpacts
                 GUILayout.Label("Keep mouse on window while typing.", hintStyle);
                 // Formatted through the same FormatRate as the fields, so the hint matches their
                 // number format.
-                GUILayout.Label("Min " + Settings.FormatRate(0.05f)
+                GUILayout.Label("Min " + Settings.FormatRate(Settings.MinRate)
                     + "x. Below 0.1x, weak joints may snap.", hintStyle);
                 GUILayout.Label("Back to 1x ends slow motion.", hintStyle);
                 GUILayout.EndVertical();
@@ -531,19 +531,19 @@ namespace SlowMoImpacts
                 return;
             }
             // Both bounds are inclusive: 0.2 and 10 pass, 0.1 is refused.
-            if (lookAhead < 0.2f || lookAhead > 10f)
+            if (lookAhead < Settings.MinLookAhead || lookAhead > Settings.MaxLookAhead)
             {
-                problem = "look-ahead must be " + Settings.FormatRate(0.2f) + " to "
-                    + Settings.FormatRate(10f) + " s";
+                problem = "look-ahead must be " + Settings.FormatRate(Settings.MinLookAhead) + " to "
+                    + Settings.FormatRate(Settings.MaxLookAhead) + " s";
                 stepNote = "Not saved: " + problem + ".";
                 stepNoteColor = NotSavedColor;
                 Log.Info("steps: rejected " + problem);
                 return;
             }
-            if (after < 0.2f || after > 30f)
+            if (after < Settings.MinAutoEndSeconds || after > Settings.MaxAutoEndSeconds)
             {
-                problem = "auto-end must be " + Settings.FormatRate(0.2f) + " to "
-                    + Settings.FormatRate(30f) + " s";
+                problem = "auto-end must be " + Settings.FormatRate(Settings.MinAutoEndSeconds) + " to "
+                    + Settings.FormatRate(Settings.MaxAutoEndSeconds) + " s";
                 stepNote = "Not saved: " + problem + ".";
                 stepNoteColor = NotSavedColor;
                 Log.Info("steps: rejected " + problem);
@@ -574,11 +574,11 @@ namespace SlowMoImpacts
         {
             // Defaults are written straight in without ValidSteps, replace any unapplied edits in
             // the fields and are saved at once, with no Apply needed.
-            Settings.Rate1 = 0.5f;
-            Settings.Rate2 = 0.25f;
-            Settings.Rate3 = 0.1f;
-            Settings.LookAheadSeconds = 2f;
-            Settings.AutoEndSeconds = 1f;
+            Settings.Rate1 = Settings.DefaultRate1;
+            Settings.Rate2 = Settings.DefaultRate2;
+            Settings.Rate3 = Settings.DefaultRate3;
+            Settings.LookAheadSeconds = Settings.DefaultLookAhead;
+            Settings.AutoEndSeconds = Settings.DefaultAutoEndSeconds;
             step1Text = Settings.FormatRate(Settings.Rate1);
             step2Text = Settings.FormatRate(Settings.Rate2);
             step3Text = Settings.FormatRate(Settings.Rate3);

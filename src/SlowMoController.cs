@@ -448,7 +448,7 @@ namespace SlowMoImpacts
                     }
                     // During a re-arm wait, a splash at half the trigger or more (3 m/s or more
                     // for a 6 m/s trigger) counts as danger and extends the wait.
-                    if (rearmPending && splashSpeed >= 0.5f * waterTrigger)
+                    if (rearmPending && splashSpeed >= ImpactPredictor.NearFactor * waterTrigger)
                     {
                         NoteDanger();
                     }
@@ -466,7 +466,7 @@ namespace SlowMoImpacts
                     if (dt > predictMaxTicks) { predictMaxTicks = dt; }
                     // During a re-arm wait a near ratio of 0.5 or more counts as danger even
                     // without a hit.
-                    if (rearmPending && ImpactPredictor.NearRatio >= 0.5f) { NoteDanger(); }
+                    if (rearmPending && ImpactPredictor.NearRatio >= ImpactPredictor.NearFactor) { NoteDanger(); }
                     if (evt.Hit) { Condition(evt, evt.OwnPart, vessel); }
                 }
             }
@@ -501,7 +501,7 @@ namespace SlowMoImpacts
                         report.Contact(dv, other != null ? ImpactPredictor.PartName(other) : own.gameObject.name);
                         // A contact of at least half the lowest floor keeps the session alive by
                         // refreshing sessionDangerTime.
-                        if (dv >= 0.5f * Thresholds.LowestFloor) { sessionDangerTime = Time.time; }
+                        if (dv >= ImpactPredictor.NearFactor * Thresholds.LowestFloor) { sessionDangerTime = Time.time; }
                     }
                     return;
                 }
@@ -534,7 +534,7 @@ namespace SlowMoImpacts
 
                 float speed = collision.relativeVelocity.magnitude;
                 // Cheap cut before the per-part threshold lookups.
-                if (speed < 0.5f * Thresholds.LowestFloor) { return; }
+                if (speed < ImpactPredictor.NearFactor * Thresholds.LowestFloor) { return; }
 
                 Collider thisCollider = contacts[0].thisCollider;
                 Collider otherCollider = contacts[0].otherCollider;
@@ -543,13 +543,13 @@ namespace SlowMoImpacts
                 // MaxValue marks a side that cannot break; wheel-piston colliders keep it.
                 float ownBreak = float.MaxValue;
                 // Wheel-piston contacts are left out of the break-speed check.
-                if (thisCollider == null || !thisCollider.CompareTag("Wheel_Piston_Collider"))
+                if (thisCollider == null || !thisCollider.CompareTag(Thresholds.WheelTag))
                 {
                     Rigidbody thisRb = own.attachedRigidbody;
                     ownBreak = Thresholds.BreakSpeed(Thresholds.PartTolerance(part), thisRb != null ? thisRb.mass : 0f);
                 }
                 float otherBreak = float.MaxValue;
-                if (other != null && !otherCollider.CompareTag("Wheel_Piston_Collider"))
+                if (other != null && !otherCollider.CompareTag(Thresholds.WheelTag))
                 {
                     Rigidbody otherRb = thisCollider != null ? thisCollider.attachedRigidbody : null;
                     float facingMass = otherRb != null ? otherRb.mass : Thresholds.BodyMass(part);
@@ -575,7 +575,7 @@ namespace SlowMoImpacts
                         // Near miss: example crash trigger 10, deployable trigger 6 gives 6;
                         // during a re-arm wait a contact of 3 to under 6 m/s extends the wait.
                         float armTrigger = Mathf.Min(comparedTrigger, deployTrigger);
-                        if (rearmPending && armTrigger < float.MaxValue && speed >= 0.5f * armTrigger)
+                        if (rearmPending && armTrigger < float.MaxValue && speed >= ImpactPredictor.NearFactor * armTrigger)
                         {
                             NoteDanger();
                         }
@@ -886,7 +886,7 @@ namespace SlowMoImpacts
             predictTicks += dt;
             predictCalls++;
             if (dt > predictMaxTicks) { predictMaxTicks = dt; }
-            if (evt.Hit || ImpactPredictor.NearRatio >= 0.5f)
+            if (evt.Hit || ImpactPredictor.NearRatio >= ImpactPredictor.NearFactor)
             {
                 sessionDangerTime = Time.time;
             }
