@@ -205,7 +205,7 @@ namespace SlowMoImpacts
             lines.Add(StrongestContact > 0f
                 ? Row("Hardest contact", F1(StrongestContact) + " m/s (" + StrongestWhat + ")")
                 : Row("Hardest contact", "none"));
-            lines.Add(Row("Parts lost", (PartsLost) + " of " + PartsAtStart));
+            lines.Add(Row("Parts lost", PartsLost + " of " + PartsAtStart));
             if (JointsBroken > 0)
             {
                 lines.Add(Row("Joints broken", JointsBroken.ToString(CultureInfo.InvariantCulture)));

@@ -259,11 +259,10 @@ namespace SlowMoImpacts
 
                 // Input y runs up from the bottom and GUI y runs down from the top, hence
                 // Screen.height minus now.y.
-                var centre = now.x;
                 var y = Screen.height - now.y;
                 // Centres the box on the mouse and keeps it 4 px from the side edges; Mathf.Max
                 // keeps the upper bound at least 4 when the box is wider than the screen.
-                var x = Mathf.Clamp(centre - size.x / 2f, 4f, Mathf.Max(4f, Screen.width - size.x - 4f));
+                var x = Mathf.Clamp(now.x - size.x / 2f, 4f, Mathf.Max(4f, Screen.width - size.x - 4f));
 
                 // above the mouse in the lower half of the screen, below it otherwise
                 y = y > Screen.height / 2f
